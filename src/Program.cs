@@ -252,7 +252,8 @@ internal class Program
                                int windowStyle, string arguments)
     {
         // The shell object is created by ProgID and called late-bound through dynamic.
-        Type t = Type.GetTypeFromProgID("WScript.Shell");
+        // Where COM activation is missing, as under Mono, the WScript assembly's WScript.Shell class stands in.
+        Type t = Type.GetType("WScript.Shell, WScript") ?? Type.GetTypeFromProgID("WScript.Shell");
         dynamic shell = Activator.CreateInstance(t);
         dynamic lnk = shell.CreateShortcut(path);
         lnk.TargetPath = target;
