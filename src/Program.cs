@@ -199,8 +199,8 @@ internal class Program
 
     /// <summary>
     /// Can't delete own exe while running.  Use a cmd helper that waits
-    /// for us to exit, then removes install dir + itself.  Also registers
-    /// a reboot-time delete as fallback.
+    /// for us to exit, then removes install dir + itself.  Only when the
+    /// helper can't be started, registers a reboot-time delete as fallback.
     /// </summary>
     static void ScheduleSelfCleanup(string dir, string uninst)
     {
@@ -229,11 +229,16 @@ internal class Program
             var psi = new ProcessStartInfo("cmd.exe", "/c \"" + helper + "\"");
             psi.WindowStyle = ProcessWindowStyle.Hidden;
             psi.CreateNoWindow = true;
+            // The helper runs from the folder above the install folder: a current folder inside it
+            // would keep rmdir from removing it.
+            psi.WorkingDirectory = Path.GetDirectoryName(Path.GetFullPath(dir));
             Process.Start(psi);
+            // A reboot-time delete left pending would remove a reinstall made before that reboot.
+            return;
         }
         catch { }
 
-        // Fallback: delete at next reboot
+        // Fallback when the helper could not be started: delete at next reboot
         try { MoveFileEx(uninst, null, MOVEFILE_DELAY_UNTIL_REBOOT); } catch { }
         try
         {
